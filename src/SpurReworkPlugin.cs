@@ -172,7 +172,7 @@ namespace SpurRework
                     "Moving around builds up movement speed and jump height. At 25% charge or higher, press Interact while holding Jump to discharge into an electric blast that launches you upward.",
                 ["ITEM_JUMPDAMAGESTRIKE_DESC"] = BonusesText +
                     "At 25% charge or higher, pressing <style=cIsUtility>Interact</style> while holding <style=cIsUtility>Jump</style> launches you upward, " +
-                    "consumes the charge and triggers an <style=cIsDamage>explosive discharge</style> that deals more damage the faster you move, " +
+                    "consumes the charge and triggers an <style=cIsDamage>explosive discharge</style> " +
                     "in a 17m-32m <style=cStack>(+7.5m per stack)</style> area." +
                     ExtraEffectsText +
                     (UsableInAir.Value ? "" : $" Usable on the ground, or within {GroundBuffer.Value:0.##}s of leaving it.")

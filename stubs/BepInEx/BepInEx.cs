@@ -18,28 +18,18 @@ namespace BepInEx
     {
         public string GUID { get; }
         public string Name { get; }
-        public string Version { get; }
-        public BepInPlugin(string GUID, string Name, string Version)
-        {
-            this.GUID = GUID; this.Name = Name; this.Version = Version;
-        }
+        public BepInPlugin(string GUID, string Name, string Version) { this.GUID = GUID; this.Name = Name; }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public class BepInDependency : Attribute
     {
         public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
-        public string DependencyGUID { get; }
-        public DependencyFlags Flags { get; }
-        public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency)
-        {
-            this.DependencyGUID = DependencyGUID; this.Flags = Flags;
-        }
+        public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency) { }
     }
 
     public class PluginInfo
     {
-        public BepInPlugin Metadata { get; set; }
         public string Location { get; set; }
     }
 
@@ -75,7 +65,7 @@ namespace BepInEx.Bootstrap
         public static BaseUnityPlugin LoadPlugin(Type pluginType)
         {
             var metadata = pluginType.GetCustomAttribute<BepInPlugin>();
-            PluginInfos[metadata.GUID] = new PluginInfo { Metadata = metadata, Location = pluginType.Assembly.Location };
+            PluginInfos[metadata.GUID] = new PluginInfo { Location = pluginType.Assembly.Location };
             return (BaseUnityPlugin)new GameObject("BepInEx_Manager").AddComponent(pluginType);
         }
     }
@@ -83,16 +73,11 @@ namespace BepInEx.Bootstrap
 
 namespace BepInEx.Logging
 {
-    public enum LogLevel { Error, Warning, Info, Debug }
-
     public class ManualLogSource
     {
         public string SourceName { get; }
         public ManualLogSource(string sourceName) { SourceName = sourceName; }
-        public void Log(LogLevel level, object data) => Console.WriteLine($"[{level}: {SourceName}] {data}");
-        public void LogError(object data) => Log(LogLevel.Error, data);
-        public void LogWarning(object data) => Log(LogLevel.Warning, data);
-        public void LogInfo(object data) => Log(LogLevel.Info, data);
+        public void LogError(object data) => Console.WriteLine($"[Error: {SourceName}] {data}");
     }
 }
 

@@ -63,14 +63,10 @@ namespace R2API.Networking
 
 namespace R2API.Networking.Interfaces
 {
-    public interface ISerializableObject
+    public interface INetMessage
     {
         void Serialize(NetworkWriter writer);
         void Deserialize(NetworkReader reader);
-    }
-
-    public interface INetMessage : ISerializableObject
-    {
         void OnReceived();
     }
 

@@ -44,7 +44,6 @@ namespace RiskOfOptions.OptionConfigs
     {
         public int min;
         public int max;
-        public string formatString = "{0}";
     }
 
     public class KeyBindConfig : BaseOptionConfig { }
