@@ -16,12 +16,12 @@ using static SpurRework.Tests.Game;
 namespace SpurRework.Tests
 {
     [Collection("Game")]
-    public class JobTests(GameFixture fixture)
+    public class SpurReworkTests(GameFixture fixture)
     {
         private static readonly ItemDef Spur = DLC3Content.Items.JumpDamageStrike;
 
         [Fact]
-        public void Job01_PluginLoadsWithSettingsBuffsMessageAndPatches()
+        public void PluginLoadsWithSettingsBuffsMessageAndPatches()
         {
             Assert.DoesNotContain("[Error", fixture.LoadLog);
             Assert.Contains("[Static Charge]", File.ReadAllText(GameFixture.ConfigPath));
@@ -32,7 +32,7 @@ namespace SpurRework.Tests
         }
 
         [Fact]
-        public void Job02_ChargeRaisesSpeedAndJumpByStacks()
+        public void ChargeRaisesSpeedAndJumpByStacks()
         {
             var body = Player(2);
             SetCharge(body, 50);
@@ -45,7 +45,7 @@ namespace SpurRework.Tests
         }
 
         [Fact]
-        public void Job03_MovingChargesEveryStepAtChargeSpeed()
+        public void MovingChargesEveryStepAtChargeSpeed()
         {
             // Without the speed bonuses, walking at 7 m/s builds 7 charge a second times Charge Speed.
             using var noMoveBonus = Set(MoveSpeedBase, 0f);
@@ -62,7 +62,7 @@ namespace SpurRework.Tests
         }
 
         [Fact]
-        public void Job04_CombatSkillBlocksWalkingChargeButNotSprinting()
+        public void CombatSkillBlocksWalkingChargeButNotSprinting()
         {
             var body = Player();
             Walk(body);
@@ -103,7 +103,7 @@ namespace SpurRework.Tests
         }
 
         [Fact]
-        public void Job05_DamageTakenDrainsChargeForDangerDuration()
+        public void DamageTakenDrainsChargeForDangerDuration()
         {
             var body = Player();
             SetCharge(body, 50);
@@ -135,7 +135,7 @@ namespace SpurRework.Tests
         }
 
         [Fact]
-        public void Job06_InteractWhileHoldingJumpLaunchesAndBlastsOnce()
+        public void InteractWhileHoldingJumpLaunchesAndBlastsOnce()
         {
             var body = Player();
             var enemy = Enemy(body);
@@ -209,7 +209,7 @@ namespace SpurRework.Tests
         }
 
         [Fact]
-        public void Job07_CustomKeysFireOnlyWithControl()
+        public void CustomKeysFireOnlyWithControl()
         {
             using var customKeys = Set(UseCustomKeys, true);
             var body = Player();
@@ -232,7 +232,7 @@ namespace SpurRework.Tests
         }
 
         [Fact]
-        public void Job08_ClientLaunchesAndServerFiresTheBlast()
+        public void ClientLaunchesAndServerFiresTheBlast()
         {
             var body = Player();
             var enemy = Enemy(body);
@@ -246,7 +246,7 @@ namespace SpurRework.Tests
         }
 
         [Fact]
-        public void Job09_StaticChargeBoostsClearsMarkersAndRunsOut()
+        public void StaticChargeBoostsClearsMarkersAndRunsOut()
         {
             var body = Player(2);
             var enemy = Enemy(body);
@@ -286,7 +286,7 @@ namespace SpurRework.Tests
         }
 
         [Fact]
-        public void Job10_LandingAfterBlastTakesLessFallDamageOnce()
+        public void LandingAfterBlastTakesLessFallDamageOnce()
         {
             var body = Player();
             SetCharge(body, 30);
@@ -320,7 +320,7 @@ namespace SpurRework.Tests
         }
 
         [Fact]
-        public void Job11_LosingTheSpurClearsMarkersAndFallProtection()
+        public void LosingTheSpurClearsMarkersAndFallProtection()
         {
             using var noCharged = Set(EnableCharged, false);
             var body = Player();
@@ -342,7 +342,7 @@ namespace SpurRework.Tests
         }
 
         [Fact]
-        public void Job12_QualitySpurGetsAirUsesReworkedDamageAndChargeBack()
+        public void QualitySpurGetsAirUsesReworkedDamageAndChargeBack()
         {
             var body = QualityPlayer(QualityTier.Rare);
             var enemy = Enemy(body);
@@ -430,7 +430,7 @@ namespace SpurRework.Tests
         }
 
         [Fact]
-        public void Job13_ItemTextFollowsTheSettings()
+        public void ItemTextFollowsTheSettings()
         {
             const string Desc = "ITEM_JUMPDAMAGESTRIKE_DESC", RareDesc = "ITEM_JUMPDAMAGESTRIKE_RARE_DESC";
             Assert.Contains($"{MoveSpeedBase.Value:0.##}% ", Language.GetString(Desc));
@@ -469,7 +469,7 @@ namespace SpurRework.Tests
         }
 
         [Fact]
-        public void Job14_SettingsPageListsEveryOptionAndGreysOutLive()
+        public void SettingsPageListsEveryOptionAndGreysOutLive()
         {
             Assert.StartsWith("Reworks Faraday Spur", ModSettingsManager.description);
             Assert.Equal(256, ModSettingsManager.icon.texture.width);
@@ -515,7 +515,7 @@ namespace SpurRework.Tests
         }
 
         [Fact]
-        public void Job15_BuffIconsComeFromTheDllAndTheGame()
+        public void BuffIconsComeFromTheDllAndTheGame()
         {
             Assert.Equal(64, SpurBuffs.ChargeDrain.iconSprite.texture.width);
             Assert.Same(RoR2Content.Buffs.AttackSpeedOnCrit.iconSprite, SpurBuffs.Charged.iconSprite);
