@@ -1,4 +1,6 @@
+using System;
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using BepInEx.Configuration;
 using ItemQualities;
 using ItemQualities.Utilities.Extensions;
@@ -15,17 +17,17 @@ namespace SpurRework
     {
         // NoInlining keeps the ItemQualities types inside these bodies, so they are only resolved
         // when one of these methods actually runs.
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        [MethodImpl(MethodImplOptions.NoInlining)]
         private static ItemQualityCounts Counts(CharacterBody body) =>
             body.inventory.GetItemCountsEffective(ItemQualitiesContent.ItemQualityGroups.JumpDamageStrike);
 
         /// <summary>Highest tier held, or QualityTier.None when the body has no inventory.</summary>
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        [MethodImpl(MethodImplOptions.NoInlining)]
         private static QualityTier HighestTier(CharacterBody body) =>
             !body.inventory ? QualityTier.None : Counts(body).HighestQuality;
 
         /// <summary>How many air blasts the body's highest quality tier allows.</summary>
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public static int AirUses(CharacterBody body)
         {
             switch (HighestTier(body))
@@ -41,7 +43,7 @@ namespace SpurRework
         }
 
         /// <summary>Whether the body qualifies for the quality-tier reward at all.</summary>
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public static bool HasQualitySpur(CharacterBody body) =>
             HighestTier(body) != QualityTier.None;
 
@@ -49,7 +51,7 @@ namespace SpurRework
         /// Sets the charge left after a blast from the configured Rare blast cost. Only acts when the
         /// override is enabled and the highest tier held is Rare.
         /// </summary>
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public static void ApplyChargeCost(CharacterBody body, int chargeBefore)
         {
             // Below 25 charge no blast fires, and with the override off the charge is left as the
@@ -58,14 +60,14 @@ namespace SpurRework
             if (HighestTier(body) != QualityTier.Rare) { return; }
             // Clamped at zero so the stack count never goes negative. For example, 60 charge with
             // a cost of 50 leaves 10, and 30 charge with a cost of 50 leaves 0.
-            int target = System.Math.Max(0, chargeBefore - SpurReworkPlugin.RareChargeCost.Value);
+            int target = Math.Max(0, chargeBefore - SpurReworkPlugin.RareChargeCost.Value);
             // This overwrites whatever charge count the blast left behind, so the Rare cost
             // replaces the blast's own cost.
             body.SetBuffCount(DLC3Content.Buffs.JumpDamageStrikeCharge.buffIndex, target);
         }
 
         /// <summary>Charge returned per enemy hit by the blast for the body's highest quality tier.</summary>
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public static float ChargePerBlastHit(CharacterBody body)
         {
             switch (HighestTier(body))
@@ -82,7 +84,7 @@ namespace SpurRework
         /// Combined charge returned per kill: every tier's per-stack value times the stacks held of it,
         /// with one stack of the highest tier counted at that tier's base value instead.
         /// </summary>
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public static float ChargePerKill(CharacterBody body)
         {
             // Checked before Counts, which reads body.inventory directly.
@@ -117,7 +119,7 @@ namespace SpurRework
         /// damage values are fixed text, except the Rare cost, which tracks the same override that
         /// ApplyChargeCost applies.
         /// </summary>
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public static void AddItemText(Dictionary<string, string> tokens)
         {
             AddTier(tokens, "UNCOMMON", 75, 150, SpurReworkPlugin.UncommonAirUses.Value,

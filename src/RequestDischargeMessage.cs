@@ -1,7 +1,5 @@
 using R2API.Networking.Interfaces;
-using RoR2;
 using RoR2.Items;
-using UnityEngine;
 using UnityEngine.Networking;
 
 namespace SpurRework

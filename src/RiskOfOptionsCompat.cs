@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Runtime.CompilerServices;
 using BepInEx.Configuration;
 using RiskOfOptions;
 using RiskOfOptions.OptionConfigs;
@@ -19,7 +20,7 @@ namespace SpurRework
         /// NoInlining keeps the Risk of Options types out of the calling method, so they only have
         /// to resolve when this runs.
         /// </summary>
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public static void Register(string pluginLocation)
         {
             ModSettingsManager.SetModDescription(
@@ -63,7 +64,7 @@ namespace SpurRework
             }
             // A single check is shared by the Charged sliders. It reads the setting on every call,
             // so the sliders follow the checkbox live.
-            System.Func<bool> chargedDisabled = () => !SpurReworkPlugin.EnableCharged.Value;
+            Func<bool> chargedDisabled = () => !SpurReworkPlugin.EnableCharged.Value;
             ModSettingsManager.AddOption(new CheckBoxOption(SpurReworkPlugin.EnableCharged));
             AddSlider(SpurReworkPlugin.ChargedDuration, 0f, 15f, 0.5f, "{0:0.0}s", chargedDisabled);
             AddSlider(SpurReworkPlugin.ChargedDurationPerStack, 0f, 5f, 0.25f, "{0:0.00}s", chargedDisabled);
@@ -73,7 +74,7 @@ namespace SpurRework
             AddSlider(SpurReworkPlugin.CombatDuration, 0f, 20f, 0.5f, "{0:0.0}s",
                 () => !SpurReworkPlugin.EnableChargeBlock.Value);
             // The drain sliders grey out together when charge drain is off.
-            System.Func<bool> drainDisabled = () => !SpurReworkPlugin.EnableChargeDrain.Value;
+            Func<bool> drainDisabled = () => !SpurReworkPlugin.EnableChargeDrain.Value;
             ModSettingsManager.AddOption(new CheckBoxOption(SpurReworkPlugin.EnableChargeDrain));
             AddSlider(SpurReworkPlugin.DangerDrainPerSecond, 0f, 10f, 0.5f, "{0:0.0}%/s", drainDisabled);
             AddSlider(SpurReworkPlugin.DangerDuration, 0f, 20f, 0.5f, "{0:0.0}s", drainDisabled);
@@ -98,10 +99,10 @@ namespace SpurRework
         private static void AddChargeSliders(
             ConfigEntry<float> perHit, ConfigEntry<float> perKill, ConfigEntry<float> perKillPerStack)
         {
-            System.Func<bool> reworkDisabled = () => !SpurReworkPlugin.EnableQualityRework.Value;
+            Func<bool> reworkDisabled = () => !SpurReworkPlugin.EnableQualityRework.Value;
             // A kill reward needs both the quality rework and the Charged buff, so turning off
             // either one greys these out.
-            System.Func<bool> killsDisabled = () =>
+            Func<bool> killsDisabled = () =>
                 !SpurReworkPlugin.EnableQualityRework.Value || !SpurReworkPlugin.EnableCharged.Value;
             AddSlider(perHit, 0f, 10f, 0.5f, "{0:0.0}%", reworkDisabled);
             AddSlider(perKill, 0f, 20f, 0.5f, "{0:0.0}%", killsDisabled);
@@ -113,7 +114,7 @@ namespace SpurRework
         /// while the optional check returns true.
         /// </summary>
         private static void AddSlider(ConfigEntry<float> entry, float min, float max, float increment,
-            string format, System.Func<bool> disabled = null)
+            string format, Func<bool> disabled = null)
         {
             var slider = new StepSliderConfig
             {
@@ -137,7 +138,7 @@ namespace SpurRework
         /// <summary>
         /// Key binds are greyed out unless custom keys are turned on.
         /// </summary>
-        private static void AddKeyBind(ConfigEntry<BepInEx.Configuration.KeyboardShortcut> entry) =>
+        private static void AddKeyBind(ConfigEntry<KeyboardShortcut> entry) =>
             ModSettingsManager.AddOption(new KeyBindOption(entry, new KeyBindConfig
             {
                 checkIfDisabled = () => !SpurReworkPlugin.UseCustomKeys.Value

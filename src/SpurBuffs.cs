@@ -40,9 +40,9 @@ namespace SpurRework
             ChargeDrain.iconSprite = LoadEmbeddedSprite(ChargeDrainIconResource);
 
             // Registered through R2API so the buffs join the game's content when it loads.
-            R2API.ContentAddition.AddBuffDef(Charged);
-            R2API.ContentAddition.AddBuffDef(InCombat);
-            R2API.ContentAddition.AddBuffDef(ChargeDrain);
+            ContentAddition.AddBuffDef(Charged);
+            ContentAddition.AddBuffDef(InCombat);
+            ContentAddition.AddBuffDef(ChargeDrain);
 
             RecalculateStatsAPI.GetStatCoefficients += (body, args) =>
             {

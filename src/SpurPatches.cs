@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Reflection;
 using System.Reflection.Emit;
 using System.Runtime.CompilerServices;
-using BepInEx.Logging;
 using HarmonyLib;
 using KinematicCharacterController;
 using R2API.Networking;
