@@ -150,11 +150,9 @@ namespace SpurRework
             // The kill reward rides Static Charge, so it is only mentioned while that buff is active.
             bool anyKillReward = reworked && SpurReworkPlugin.ChargedActive &&
                 (perKill.Value > 0f || perKillPerStack.Value > 0f);
-            // The non-short-circuit | gives the same result as || here, because both operands are
-            // plain bools.
             string pickupReward = reworked
                 ? "Reduce charge used per blast" +
-                  (anyHitReward | anyKillReward ? ", and regain charge from blast hits and kills." : ".")
+                  (anyHitReward || anyKillReward ? ", and regain charge from blast hits and kills." : ".")
                 : "Increase damage based on movement speed and reduce charge used per blast.";
             // Assigning by key replaces any earlier text, so this can be rerun after settings
             // change.
@@ -174,7 +172,7 @@ namespace SpurRework
             if (anyKillReward) { description += $" While you have <style=cIsUtility>Static Charge</style>, gain <sprite name=\"Quality\"> <style=cIsUtility>{perKill.Value:0.##}% <style=cStack>(+{perKillPerStack.Value:0.##}% per stack)</style> charge</style> for every enemy killed, including kills by the blast."; }
             tokens["ITEM_JUMPDAMAGESTRIKE_" + tier + "_DESC"] =
                 description +
-                $"{SpurReworkPlugin.ExtraEffectsText}" +
+                SpurReworkPlugin.ExtraEffectsText +
                 (limited
                     ? $" Usable on the ground, or <sprite name=\"Quality\"> <style=cIsUtility>{airUses} times</style> before landing."
                     : "");

@@ -82,9 +82,9 @@ namespace SpurRework
 
             if (!movePatched || !jumpPatched)
             {
-                SpurReworkPlugin.Log.LogError($"RecalculateStats patch incomplete " +
+                SpurReworkPlugin.Log.LogError("RecalculateStats patch incomplete " +
                     $"(move speed: {movePatched}, jump: {jumpPatched}). " +
-                    $"A game update probably changed the Spur code.");
+                    "A game update probably changed the Spur code.");
             }
         }
 
