@@ -200,7 +200,7 @@ namespace SpurRework
                 return;
             }
 
-            var state = inputStates.GetOrCreateValue(behavior);
+            var state = spurStates.GetOrCreateValue(behavior);
             var current = body.GetBuffCount(DLC3Content.Buffs.JumpDamageStrikeCharge);
 
             // At the cap the remainder is dropped.
@@ -240,7 +240,7 @@ namespace SpurRework
             var behavior = __instance.GetComponent<JumpDamageStrikeBodyBehavior>();
             if (behavior && behavior.enabled)
             {
-                inputStates.GetOrCreateValue(behavior).lastCombatTime = Time.fixedTime;
+                spurStates.GetOrCreateValue(behavior).lastCombatTime = Time.fixedTime;
             }
         }
 
@@ -300,7 +300,7 @@ namespace SpurRework
             var behavior = victimBody.GetComponent<JumpDamageStrikeBodyBehavior>();
             if (behavior)
             {
-                inputStates.GetOrCreateValue(behavior).lastHurtTime = Time.fixedTime;
+                spurStates.GetOrCreateValue(behavior).lastHurtTime = Time.fixedTime;
             }
         }
 
@@ -314,7 +314,7 @@ namespace SpurRework
         }
 
         // Server only: sets the combat and danger markers and drains charge while in danger.
-        private static void UpdateCombatServer(CharacterBody body, InputState state)
+        private static void UpdateCombatServer(CharacterBody body, SpurState state)
         {
             // While Charged, neither marker applies and no drain accrues.
             if (body.HasBuff(SpurBuffs.Charged))
@@ -369,7 +369,7 @@ namespace SpurRework
                 body.SetBuffCount(SpurBuffs.ChargeDrain.buffIndex, 0);
             }
 
-            if (inputStates.TryGetValue(__instance, out var state))
+            if (spurStates.TryGetValue(__instance, out var state))
             {
                 state.fallProtected = false;
             }
@@ -406,12 +406,12 @@ namespace SpurRework
         // runs, so only the fall damage it sends to that body gets reduced.
         [HarmonyPatch(typeof(GlobalEventManager), nameof(GlobalEventManager.OnCharacterHitGroundServer))]
         [HarmonyPrefix]
-        private static void HitGroundPrefix(CharacterBody characterBody, out InputState __state)
+        private static void HitGroundPrefix(CharacterBody characterBody, out SpurState __state)
         {
             __state = null;
             var behavior = characterBody
                 ? characterBody.GetComponent<JumpDamageStrikeBodyBehavior>() : null;
-            if (behavior && inputStates.TryGetValue(behavior, out var state) && state.fallProtected)
+            if (behavior && spurStates.TryGetValue(behavior, out var state) && state.fallProtected)
             {
                 __state = state;
                 fallReductionTarget = characterBody;
@@ -421,7 +421,7 @@ namespace SpurRework
         // Runs however the handler ends: the protection is spent and the target cleared.
         [HarmonyPatch(typeof(GlobalEventManager), nameof(GlobalEventManager.OnCharacterHitGroundServer))]
         [HarmonyFinalizer]
-        private static void HitGroundFinalizer(InputState __state)
+        private static void HitGroundFinalizer(SpurState __state)
         {
             if (__state != null)
             {
@@ -461,7 +461,7 @@ namespace SpurRework
                 return;
             }
 
-            var state = inputStates.GetOrCreateValue(__instance);
+            var state = spurStates.GetOrCreateValue(__instance);
 
             if (NetworkServer.active)
             {
@@ -539,7 +539,7 @@ namespace SpurRework
             new RequestDischargeMessage(body.netId).Send(NetworkDestination.Server);
         }
 
-        private static bool CanUseInAir(CharacterBody body, InputState state)
+        private static bool CanUseInAir(CharacterBody body, SpurState state)
         {
             if (SpurReworkPlugin.UsableInAir.Value)
             {
@@ -596,7 +596,7 @@ namespace SpurRework
             }
 
             body.AddTimedBuff(SpurBuffs.Charged, duration);
-            var state = inputStates.GetOrCreateValue(behavior);
+            var state = spurStates.GetOrCreateValue(behavior);
             state.lastHurtTime = float.NegativeInfinity;
             state.lastCombatTime = float.NegativeInfinity;
             state.drainTimer = 0f;
@@ -643,7 +643,7 @@ namespace SpurRework
                     if (SpurReworkPlugin.FallDamageReduction.Value > 0f
                         && SpurReworkPlugin.LaunchMultiplier.Value > 0f)
                     {
-                        inputStates.GetOrCreateValue(behavior).fallProtected = true;
+                        spurStates.GetOrCreateValue(behavior).fallProtected = true;
                     }
                 }
             }
@@ -654,10 +654,10 @@ namespace SpurRework
             }
         }
 
-        private static readonly ConditionalWeakTable<JumpDamageStrikeBodyBehavior, InputState> inputStates =
-            new ConditionalWeakTable<JumpDamageStrikeBodyBehavior, InputState>();
+        private static readonly ConditionalWeakTable<JumpDamageStrikeBodyBehavior, SpurState> spurStates =
+            new ConditionalWeakTable<JumpDamageStrikeBodyBehavior, SpurState>();
 
-        private class InputState
+        private class SpurState
         {
             public float drainTimer;
             public float chargeRemainder;
